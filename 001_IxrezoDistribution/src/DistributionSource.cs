@@ -3,7 +3,7 @@ namespace Ixrezo.Distribution;
 
 public static class DistributionSource
 {
-    public const string OfficialEndpoint = "https://updates.release-host.example/";
+    public const string OfficialEndpoint = "https://updates.game.example/";
     public static Uri Endpoint(string address,ReleaseTransport transport=ReleaseTransport.Static)
     {
         if(!Enum.IsDefined(transport)) throw new InvalidDataException("Unsupported release source format.");

@@ -123,3 +123,5 @@ public static class UiSmoke
 		void Check(bool pass, string name) { checks++; if (!pass) failures.Add(name); }
 	}
 }
+
+public sealed record SmokeConfiguration(string Output, string Endpoint, string InstallPath, bool CheckMigration = false, bool LaunchSynthetic = false, bool LaunchGame = false);
