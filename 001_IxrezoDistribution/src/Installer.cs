@@ -50,7 +50,7 @@ public sealed class Installer(string installPath)
                     if(clock.ElapsedMilliseconds-reported>=100) Report("Downloading "+file.Path);
                 }
             }
-            if(length!=file.Size || !Convert.ToHexStringLower(hash.GetHashAndReset()).Equals(file.Sha256,StringComparison.OrdinalIgnoreCase)){File.Delete(partial);throw new InvalidDataException(file.Path+": the download does not match the release manifest (size or SHA-256). The installed game was retained.");}
+            if(length!=file.Size || !Same(hash.GetHashAndReset(),file)){File.Delete(partial);throw new InvalidDataException(file.Path+": the download does not match the release manifest (size or SHA-256). The installed game was retained.");}
             File.Move(partial,target,true);downloaded++;
         }
         Report("Installing",false);
@@ -79,7 +79,8 @@ public sealed class Installer(string installPath)
         }
         Directory.CreateDirectory(Content);
         Protocol.AtomicJson(Path.Combine(root,"installed.json"),manifest);
-        if(Directory.Exists(Path.Combine(root,"staging"))) Directory.Delete(Path.Combine(root,"staging"),true);
+        string stagingRoot=Path.GetDirectoryName(staging)!;
+        if(Directory.Exists(stagingRoot)) Directory.Delete(stagingRoot,true);
         return new(manifest,downloaded,backup);
     }
     public async Task<Process> LaunchAsync(CancellationToken ct)=>GameProcess.Launch(Content,await InstalledAsync(ct)??throw new IOException("Ixrezo is not installed."));
@@ -96,6 +97,7 @@ public sealed class Installer(string installPath)
         if(!info.Exists || info.Length!=file.Size) return false;
         if(!verify) return true;
         await using FileStream stream=info.OpenRead();
-        return Convert.ToHexStringLower(await SHA256.HashDataAsync(stream,ct)).Equals(file.Sha256,StringComparison.OrdinalIgnoreCase);
+        return Same(await SHA256.HashDataAsync(stream,ct),file);
     }
+    private static bool Same(byte[] hash,ReleaseFile file)=>Convert.ToHexStringLower(hash).Equals(file.Sha256,StringComparison.OrdinalIgnoreCase);
 }
