@@ -52,7 +52,7 @@ public static class AppLog{
 public sealed record LauncherSettings{
     public string ServerUrl {get;init;} = DistributionSource.OfficialEndpoint;
     [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter<ReleaseTransport>))]
-    public ReleaseTransport Transport {get;init;} = ReleaseTransport.Http;
+    public ReleaseTransport Transport {get;init;} = ReleaseTransport.Static;
     public string InstallPath {get;init;} = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Ixrezo","Game");
     public string Channel {get;init;} = "test";
     public bool AutomaticChecks {get;init;} = true;
@@ -67,9 +67,9 @@ public sealed record LauncherSettings{
             var bytes=File.ReadAllBytes(path); using var document=JsonDocument.Parse(File.ReadAllText(path));
             var settings=JsonSerializer.Deserialize<LauncherSettings>(document.RootElement,Protocol.Json)??throw new InvalidDataException("Empty settings.");
             // Whether "transport" appears in the raw JSON is passed separately, because a missing
-            // key deserializes to Http and can't be told apart from an explicit Http.
+            // key deserializes to Static and can't be told apart from an explicit Static.
             EndpointMigration migrated; try{ migrated=SettingsMigration.Resolve(settings.ServerUrl,document.RootElement.TryGetProperty("transport",out _),settings.Transport); }
-            catch(InvalidDataException error){ AppLog.Write(error); settings=settings with{ServerUrl=DistributionSource.OfficialEndpoint,Transport=ReleaseTransport.Http}; settings.Validate(); notice="Invalid update source reset for this session. Your game folder/preferences and original settings file were retained."; return settings; }
+            catch(InvalidDataException error){ AppLog.Write(error); settings=settings with{ServerUrl=DistributionSource.OfficialEndpoint,Transport=ReleaseTransport.Static}; settings.Validate(); notice="Invalid update source reset for this session. Your game folder/preferences and original settings file were retained."; return settings; }
             settings=settings with{ServerUrl=migrated.ServerUrl,Transport=migrated.Transport}; settings.Validate(); notice=migrated.Notice;
             // The backup is written only once, so a later migration never overwrites the first
             // copy.

@@ -21,7 +21,7 @@ public static class UiSmoke
 			Check(SafePaths.Within(AppContext.BaseDirectory, typeof(object).Assembly.Location) && SafePaths.Within(AppContext.BaseDirectory, typeof(Window).Assembly.Location), "Core CLR and WPF load from the portable folder");
 			if (config.CheckMigration)
 			{
-				Check(window.SmokeSettings.ServerUrl == "https://updates.game.example/" && window.SmokeSettings.Transport == ReleaseTransport.Http, "Persisted 0.1 default migrated to official HTTPS static endpoint");
+				Check(window.SmokeSettings.ServerUrl == "https://updates.game.example/" && window.SmokeSettings.Transport == ReleaseTransport.Static, "Persisted 0.1 default migrated to official HTTPS static endpoint");
 				Check(window.SmokeSettings.InstallPath == config.InstallPath && !window.SmokeSettings.AutomaticChecks && !window.SmokeSettings.MinimizeOnPlay, "Migration preserves game folder and user preferences");
 				Check(File.Exists(Path.Combine(App.DataDirectory, "settings.json.v0.1-backup")), "Original settings backup retained");
 				await Capture(window, config.Output, "00-migrated-settings");
@@ -42,7 +42,7 @@ public static class UiSmoke
 						rendering = "test", automaticChecks = false, minimizeOnPlay = false
 					}, Protocol.Json));
 					var explicitHttp = LauncherSettings.Load(out var explicitHttpIssue);
-					Check(explicitHttp.ServerUrl == "http://192.168.1.20:47825/" && explicitHttp.Transport == ReleaseTransport.Insecure && explicitHttpIssue != null, "Intentional custom 0.1 endpoint retained with mode notice");
+					Check(explicitHttp.ServerUrl == "http://192.168.1.20:47825/" && explicitHttp.Transport == ReleaseTransport.LegacyPrivate && explicitHttpIssue != null, "Intentional custom 0.1 endpoint retained with mode notice");
 				}
 				finally { File.WriteAllBytes(settingsPath, original); }
 			}

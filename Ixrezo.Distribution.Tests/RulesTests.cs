@@ -16,10 +16,10 @@ public class RulesTests
     [Fact]
     public void MigrationMovesOnlyTheOldDefault()
     {
-        EndpointMigration old=SettingsMigration.Resolve("http://127.0.0.1:47825/",false,ReleaseTransport.Http);
+        EndpointMigration old=SettingsMigration.Resolve("http://127.0.0.1:47825/",false,ReleaseTransport.Static);
         Assert.Equal((DistributionSource.OfficialEndpoint,ReleaseTransport.Static,true),(old.ServerUrl,old.Transport,old.Save));
-        Assert.Equal(ReleaseTransport.LegacyPrivate,SettingsMigration.Resolve("http://192.168.1.20:47825/",false,ReleaseTransport.Http).Transport);
-        EndpointMigration https=SettingsMigration.Resolve("https://cdn.example/",false,ReleaseTransport.Http);
+        Assert.Equal(ReleaseTransport.LegacyPrivate,SettingsMigration.Resolve("http://192.168.1.20:47825/",false,ReleaseTransport.Static).Transport);
+        EndpointMigration https=SettingsMigration.Resolve("https://cdn.example/",false,ReleaseTransport.Static);
         Assert.Equal(("https://cdn.example/",ReleaseTransport.Static,false),(https.ServerUrl,https.Transport,https.Save));
         EndpointMigration explicitMode=SettingsMigration.Resolve("http://127.0.0.1:47825/",true,ReleaseTransport.LegacyPrivate);
         Assert.Equal(("http://127.0.0.1:47825/",ReleaseTransport.LegacyPrivate,false),(explicitMode.ServerUrl,explicitMode.Transport,explicitMode.Save));

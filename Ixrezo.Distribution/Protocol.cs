@@ -1,8 +1,7 @@
 using System.Text.Json;
 namespace Ixrezo.Distribution;
 
-// Http and Insecure are the names that settings written by older launchers use.
-public enum ReleaseTransport{Static,LegacyPrivate,Http=Static,Insecure=LegacyPrivate}
+public enum ReleaseTransport{Static,LegacyPrivate}
 public sealed record ReleaseFile(string Path,long Size,string Sha256);
 public sealed record ReleaseManifest(string Channel,string Version,string ReleaseId,string Executable,List<ReleaseFile> Files);
 public static class Protocol
