@@ -14,8 +14,8 @@ public static class DistributionSource
         if(path.Length>0) SafePaths.Relative(Uri.UnescapeDataString(path));
         if(endpoint.Scheme=="http")
         {
-            if(!IPAddress.TryParse(endpoint.Host,out IPAddress? address_ip) && !endpoint.Host.Equals("localhost",StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Public release sources require HTTPS. HTTP is only for explicit private/loopback development addresses.");
-            if(address_ip!=null && !PrivateNetwork.IsPrivate(address_ip)) throw new InvalidDataException("Public release sources require HTTPS.");
+            if(!IPAddress.TryParse(endpoint.Host,out IPAddress? ip) && !endpoint.Host.Equals("localhost",StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Public release sources require HTTPS. HTTP is only for explicit private/loopback development addresses.");
+            if(ip!=null && !PrivateNetwork.IsPrivate(ip)) throw new InvalidDataException("Public release sources require HTTPS.");
             PrivateNetwork.Endpoint(endpoint.GetLeftPart(UriPartial.Authority)+"/");
         }
         return new(endpoint.AbsoluteUri.TrimEnd('/')+"/");
