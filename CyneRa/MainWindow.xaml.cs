@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using Ixrezo.Distribution;
 using WpfTimer = System.Windows.Threading.DispatcherTimer;
-using Process = System.Diagnostics.Process;
 
 namespace CyneRa;
 
