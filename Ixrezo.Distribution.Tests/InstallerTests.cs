@@ -34,7 +34,7 @@ public sealed class InstallerTests:IDisposable
         Assert.Equal(("v2","mine"),(Content("game.sh"),Content("player.cfg")));
         Assert.False(File.Exists(Path.Combine(installer.Content,"old.txt")));
         Assert.Equal("old",File.ReadAllText(Path.Combine(folder,"previous","content","old.txt")));
-        Assert.Equal("1.1.0",(await installer.InspectAsync(true,default)).Manifest.Version);
+        Assert.Equal("1.1.0",(await installer.InspectAsync(true,default)).Manifest?.Version);
     }
     [Fact]
     public async Task RepairFetchesOnlyDamagedFiles()
@@ -44,7 +44,7 @@ public sealed class InstallerTests:IDisposable
         Assert.True((await installer.InspectAsync(false,default)).Valid);
         LocalInstallation damaged=await installer.InspectAsync(true,default);
         Assert.Equal(["data/a.txt"],damaged.Damaged.Select(f=>f.Path));
-        Assert.Equal(1,(await Apply(damaged.Manifest)).DownloadedFiles);
+        Assert.Equal(1,(await Apply(damaged.Manifest!)).DownloadedFiles);
         Assert.Equal("a",Content("data/a.txt"));
     }
     [Fact]
@@ -56,7 +56,7 @@ public sealed class InstallerTests:IDisposable
         InvalidDataException error=await Assert.ThrowsAsync<InvalidDataException>(()=>Apply(next));
         Assert.Contains("game.sh",error.Message);
         Assert.Equal("v1",Content("game.sh"));
-        Assert.Equal("1.0.0",(await installer.InspectAsync(true,default)).Manifest.Version);
+        Assert.Equal("1.0.0",(await installer.InspectAsync(true,default)).Manifest?.Version);
     }
     [Fact]
     public async Task UnpublishedChannelIsExplained()

@@ -27,4 +27,4 @@ public static class GameProcess
     }
 }
 public sealed record InstallProgress(string Operation,long CompletedBytes,long TotalBytes,long NetworkBytes,double BytesPerSecond,bool CanCancel=true){public double Percentage=>TotalBytes==0?100:Math.Clamp(CompletedBytes*100d/TotalBytes,0,100);}
-public sealed record LocalInstallation(ReleaseManifest Manifest,bool Valid,List<ReleaseFile> Damaged);
+public sealed record LocalInstallation(ReleaseManifest? Manifest,bool Valid,List<ReleaseFile> Damaged);

@@ -13,7 +13,7 @@ public sealed class Installer(string installPath)
     public async Task<LocalInstallation> InspectAsync(bool verify,CancellationToken ct)
     {
         ReleaseManifest? manifest=await InstalledAsync(ct);
-        if(manifest==null) return new(null!,false,[]);
+        if(manifest==null) return new(null,false,[]);
         List<ReleaseFile> damaged=[];
         foreach(ReleaseFile file in manifest.Files) if(!await MatchesAsync(SafePaths.Resolve(Content,file.Path),file,verify,ct)) damaged.Add(file);
         return new(manifest,damaged.Count==0,damaged);
