@@ -6,13 +6,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Ixrezo.Distribution;
-using WpfTimer = System.Windows.Threading.DispatcherTimer;
+using System.Windows.Threading;
 
 namespace CyneRa;
 
 public partial class MainWindow : Window
 {
-    private readonly WpfTimer monitor = new() { Interval = TimeSpan.FromSeconds(2) };
+    private readonly DispatcherTimer monitor = new() { Interval = TimeSpan.FromSeconds(2) };
 
     private LauncherSettings settings;
     private Installer installer;
